@@ -150,6 +150,26 @@ namespace Selsalor.DALComp.Compiler
 
     #region Token
 
+    public enum TokenKind
+    {
+        EOT,
+        ParenthesisOpen,
+        ParenthesisClose,
+        Assign,
+        Equal,
+        Comma,
+        String,
+        BracketOpen,
+        BracketClose,
+        CurlyBracketOpen,
+        CurlyBracketClose,
+        KeywordConfig,
+        KeywordDALC,
+        KeywordMapping,
+        Type,
+        Identifier
+    }
+
     public class Token
     {
         public TokenKind Type;
@@ -166,6 +186,138 @@ namespace Selsalor.DALComp.Compiler
             Type = type;
             Value = value;
         }
+    }
+
+    #endregion
+
+    #endregion
+
+    #region Parser
+
+    public class Parser
+    {
+        private Tokenizer tokenizer;
+        private AST dal;
+
+        public Parser(Tokenizer tokenizer)
+        {
+            this.tokenizer = tokenizer;
+
+            // parse the abstract syntax tree from the tokens
+            dal = new AST();
+            Start();
+        }
+
+        public AST DAL
+        {
+            get { return dal; }
+        }
+
+        private void Start()
+        {
+            while (tokenizer.PeekTokenType() != TokenKind.EOT)
+                if (tokenizer.PeekTokenType() == TokenKind.KeywordConfig)
+                    ParseAssignments(TokenKind.KeywordConfig, TokenKind.Equal, TokenKind.String, dal.Settings);
+                else
+                    ParseDALC();
+        }
+
+        // config { name = "value" } and mapping { column => property }: names upper-cased
+        private void ParseAssignments(TokenKind keyword, TokenKind assign, TokenKind value, Dictionary<string, string> assignments)
+        {
+            Expect(keyword);
+            Expect(TokenKind.CurlyBracketOpen);
+            while (tokenizer.PeekTokenType() != TokenKind.CurlyBracketClose)
+            {
+                string name = Expect(TokenKind.Identifier).Value;
+                Expect(assign);
+                assignments[name.ToUpper()] = Expect(value).Value;
+            }
+            Expect(TokenKind.CurlyBracketClose);
+        }
+
+        private void ParseDALC()
+        {
+            DALC dalc = new DALC();
+            Expect(TokenKind.KeywordDALC);
+            dalc.Name = Expect(TokenKind.Identifier).Value;
+            Expect(TokenKind.BracketOpen);
+            dalc.Table = Expect(TokenKind.Identifier).Value;
+            Expect(TokenKind.BracketClose);
+            Expect(TokenKind.CurlyBracketOpen);
+            while (tokenizer.PeekTokenType() != TokenKind.CurlyBracketClose)
+                if (tokenizer.PeekTokenType() == TokenKind.KeywordMapping)
+                    ParseAssignments(TokenKind.KeywordMapping, TokenKind.Assign, TokenKind.Identifier, dalc.Mapping);
+                else
+                    ParseFunction(dalc);
+            Expect(TokenKind.CurlyBracketClose);
+            dal.DALCs.Add(dalc);
+        }
+
+        private void ParseFunction(DALC dalc)
+        {
+            Function function = new Function();
+            function.Name = Expect(TokenKind.Identifier).Value;
+            Expect(TokenKind.ParenthesisOpen);
+            if (tokenizer.PeekTokenType() != TokenKind.ParenthesisClose)
+            {
+                ParseParameter(function);
+                while (tokenizer.PeekTokenType() == TokenKind.Comma)
+                {
+                    tokenizer.GetNextToken();
+                    ParseParameter(function);
+                }
+            }
+            Expect(TokenKind.ParenthesisClose);
+            dalc.Functions.Add(function);
+        }
+
+        private void ParseParameter(Function function)
+        {
+            Parameter parameter = new Parameter();
+            parameter.Type = Expect(TokenKind.Type).Value;
+            parameter.Name = Expect(TokenKind.Identifier).Value;
+            Expect(TokenKind.Assign);
+            parameter.Field = Expect(TokenKind.Identifier).Value;
+            function.Parameters.Add(parameter);
+        }
+
+        private Token Expect(TokenKind kind)
+        {
+            Token token = tokenizer.GetNextToken();
+            if (token.Type != kind)
+                throw new Exception(string.Format("DALComp input error: {0} expected, but {1} found", kind, token.Type));
+            return token;
+        }
+    }
+
+    #region AST
+
+    public class AST
+    {
+        public Dictionary<string, string> Settings = new Dictionary<string, string>();
+        public List<DALC> DALCs = new List<DALC>();
+    }
+
+    public class DALC
+    {
+        public string Name;
+        public string Table;
+        public Dictionary<string, string> Mapping = new Dictionary<string, string>();
+        public List<Function> Functions = new List<Function>();
+    }
+
+    public class Function
+    {
+        public string Name;
+        public List<Parameter> Parameters = new List<Parameter>();
+    }
+
+    public class Parameter
+    {
+        public string Type;
+        public string Name;
+        public string Field;
     }
 
     #endregion

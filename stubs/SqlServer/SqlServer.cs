@@ -91,9 +91,9 @@ namespace Selsalor.DALComp.Stubs
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
+            type = 0;
             do
             {
-                type = 0;
                 if (!Read(stream, header))
                     return null;
                 type = header[0];

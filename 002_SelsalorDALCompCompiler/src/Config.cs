@@ -362,6 +362,7 @@ namespace Selsalor.DALComp.Compiler
         public CodeCompileUnit Generate()
         {
             CodeCompileUnit compileUnit = new CodeCompileUnit();
+            SqlConnection conn = null;
 
             try
             {
@@ -379,7 +380,7 @@ namespace Selsalor.DALComp.Compiler
                 space.Imports.Add(new CodeNamespaceImport("System.Data.SqlClient"));
 
                 // initialize connection to the database
-                SqlConnection conn = new SqlConnection(connString);
+                conn = new SqlConnection(connString);
                 conn.Open();
 
                 // build DTO and DALC classes from DAL config
@@ -442,7 +443,7 @@ namespace Selsalor.DALComp.Compiler
                     selectMethod.Statements.Add(new CodeVariableDeclarationStatement(typeof(SqlCommand), "command"));
 
                     // declare the datareader member
-                    selectMethod.Statements.Add(new CodeVariableDeclarationStatement(typeof(SqlDataReader), "reader"));
+                    selectMethod.Statements.Add(new CodeVariableDeclarationStatement(typeof(SqlDataReader), "reader", new CodePrimitiveExpression(null)));
 
                     // write the code to open connection
                     selectMethod.Statements.Add(
@@ -450,21 +451,25 @@ namespace Selsalor.DALComp.Compiler
                             new CodeVariableReferenceExpression("connection"),
                             new CodeObjectCreateExpression(typeof(SqlConnection),
                                 new CodePrimitiveExpression(connString))));
-                    selectMethod.Statements.Add(
+
+                    // the query runs in a try block whose finally closes the sql resources, also on errors
+                    CodeTryCatchFinallyStatement tryStatement = new CodeTryCatchFinallyStatement();
+                    selectMethod.Statements.Add(tryStatement);
+                    tryStatement.TryStatements.Add(
                         new CodeMethodInvokeExpression(
                             new CodeMethodReferenceExpression(
                                 new CodeVariableReferenceExpression("connection"),
                                 "Open")));
 
                     // write the code to create the command object and assign the tablename/sql to the underlying sql property
-                    selectMethod.Statements.Add(
+                    tryStatement.TryStatements.Add(
                         new CodeAssignStatement(
                             new CodeFieldReferenceExpression(null, "command"),
                             new CodeObjectCreateExpression(typeof(SqlCommand),
                                 new CodeVariableReferenceExpression("sql"),
                                 new CodeVariableReferenceExpression("connection"))));
 
-                    selectMethod.Statements.Add(
+                    tryStatement.TryStatements.Add(
                         new CodeAssignStatement(
                             new CodeVariableReferenceExpression("reader"),
                             new CodeMethodInvokeExpression(
@@ -526,19 +531,21 @@ namespace Selsalor.DALComp.Compiler
 
 
                     // print the while loop and evaluate the reader
-                    selectMethod.Statements.Add(new CodeIterationStatement(
+                    tryStatement.TryStatements.Add(new CodeIterationStatement(
                         new CodeSnippetStatement(), new CodeMethodInvokeExpression(
                             new CodeMethodReferenceExpression(new CodeVariableReferenceExpression("reader"), "Read")),
                         new CodeSnippetStatement(),
                         loopStatements));
 
                     // write the code to close the sql resources
-                    selectMethod.Statements.Add(
+                    tryStatement.FinallyStatements.Add(new CodeConditionStatement(
+                        new CodeBinaryOperatorExpression(new CodeVariableReferenceExpression("reader"), CodeBinaryOperatorType.IdentityInequality, new CodePrimitiveExpression(null)),
+                        new CodeExpressionStatement(
                         new CodeMethodInvokeExpression(
                             new CodeMethodReferenceExpression(
                                 new CodeVariableReferenceExpression("reader"),
-                                "Close")));
-                    selectMethod.Statements.Add(
+                                "Close")))));
+                    tryStatement.FinallyStatements.Add(
                       new CodeMethodInvokeExpression(
                           new CodeMethodReferenceExpression(
                               new CodeVariableReferenceExpression("connection"),
@@ -622,13 +629,16 @@ namespace Selsalor.DALComp.Compiler
                         type.Members.Add(funcMethod);
                     }
                 }
-
-                // close SQL connection
-                conn.Dispose();
             }
             catch (Exception exc)
             {
                 throw new Exception(string.Format("DALComp code generation error: {0}", exc.Message));
+            }
+            finally
+            {
+                // close SQL connection, also when generation fails
+                if (conn != null)
+                    conn.Dispose();
             }
 
             return compileUnit;

@@ -8,6 +8,9 @@ using Microsoft.CSharp;
 using Selsalor.DALComp.Compiler;
 using Xunit;
 
+// Mono's test host once crashed in CI while both test classes ran at once; they run one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Selsalor.DALComp.Tests
 {
     // These need the SQL Server stand-in (stubs/SqlServer) serving Data/Sample.sql; the README's test command starts it.
